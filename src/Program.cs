@@ -127,9 +127,7 @@ namespace VelvoTro.Tools.RemoveOrphanedSites {
                 Application app = site.Applications["/"];
                 if (app == null) {
                     eligibleForDeletion++;
-                    // The index printed here is never incremented, so every orphaned site line
-                    // shows 0.
-                    Console.WriteLine("{0}: Site '{1}' (siteid:{2}) is orphaned", index, site.Name, site.Id);
+                    Console.WriteLine("{0}: Site '{1}' (siteid:{2}) is orphaned", index++, site.Name, site.Id);
                     for (int i = 0; i < site.Applications.Count; i++) {
                         Application childApp = site.Applications[i];
                         Console.WriteLine("    {0}", childApp.Path);
