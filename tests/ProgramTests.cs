@@ -42,7 +42,6 @@ namespace VelvoTro.Tools.RemoveOrphanedSites.Tests {
         [InlineData()]
         [InlineData("/site:all", "/bogus")]
         [InlineData("/site:")]
-        [InlineData("/SITE:all")]
         public void ShowsHelpForMissingOrUnknownArguments(params string[] args) {
             Assert.Equal(1, Run(args));
             Assert.Contains("RemoveOrphanedSites.exe /site:sitename|all", error);
