@@ -78,6 +78,7 @@ namespace VelvoTro.Tools.RemoveOrphanedSites {
                 } else {
                     mgr = new ServerManager();
                 }
+                using ServerManager owned = mgr;
 
                 // Get the sites we will process; we need this indirection because we will remove the objects from the list,
                 // which is not something you can do when enumerating.

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration {
-    public class ServerManager {
+    public class ServerManager : IDisposable {
         readonly string path;
         readonly XDocument document;
 
@@ -27,6 +27,9 @@ namespace Microsoft.Web.Administration {
 
         public void CommitChanges() {
             document.Save(path);
+        }
+
+        public void Dispose() {
         }
     }
 
