@@ -148,7 +148,7 @@ namespace VelvoTro.Tools.RemoveOrphanedSites {
                 mgr.CommitChanges();
             }
             
-            Console.WriteLine("Scanned {0} sites, {1} orphaned, {2} removed in {3}ms", scanned, eligibleForDeletion, tobeDeleted, (int)watch.ElapsedMilliseconds);
+            Console.WriteLine("Scanned {0} sites, {1} orphaned, {2} removed in {3}ms", scanned, eligibleForDeletion, tobeDeleted, watch.ElapsedMilliseconds);
         }
     }
 }
